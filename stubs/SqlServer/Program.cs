@@ -2,7 +2,8 @@
  * Stand-in for the host's SQL Server (databases ION_Network and ION_Data). It speaks TDS on
  * 127.0.0.1 as far as System.Data.SqlClient uses it (prelogin without encryption, SQL login, SQL
  * batches, sp_executesql calls, begin/commit/rollback) and hands the SQL to SQLite, one database
- * file per catalog in the data folder, created from <catalog>.sql when new. What SQLite lacks of
+ * file per catalog in the data folder; at start, each <catalog>.sql beside it makes the catalog's
+ * file when that is absent. What SQLite lacks of
  * the T-SQL the project sends is rewritten here.
  * Settings: SQL_STANDIN_PORT (default 14330) and SQL_STANDIN_DATA (default ./data).
  */
@@ -15,6 +16,8 @@ using Microsoft.Data.Sqlite;
 int port = int.Parse(Environment.GetEnvironmentVariable("SQL_STANDIN_PORT") ?? "14330");
 string dataDir = Path.GetFullPath(Environment.GetEnvironmentVariable("SQL_STANDIN_DATA") ?? "data");
 Directory.CreateDirectory(dataDir);
+foreach (string schema in Directory.GetFiles(AppContext.BaseDirectory, "*.sql"))
+    TdsSession.CreateDatabase(dataDir, Path.GetFileNameWithoutExtension(schema), File.ReadAllText(schema));
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
 Console.WriteLine("SQL Server stand-in listening on 127.0.0.1:" + port + ", data in " + dataDir);
@@ -31,7 +34,6 @@ class TdsSession
     const ushort DoneMore = 1, DoneError = 2, DoneCount = 0x10, DoneAttention = 0x20;
     // SQL_Latin1_General_CP1_CI_AS
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-    static readonly object SchemaLock = new object();
 
     readonly TcpClient client;
     readonly NetworkStream stream;
@@ -166,19 +168,23 @@ class TdsSession
         WriteDone(w, DoneToken, 0, 0);
     }
 
-    void OpenDatabase(string database)
+    public static void CreateDatabase(string dataDir, string database, string schema)
     {
         string file = Path.Combine(dataDir, database + ".db");
-        string schema = Path.Combine(AppContext.BaseDirectory, database + ".sql");
-        lock (SchemaLock)
-        {
-            bool isNew = !File.Exists(file);
-            db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString());
-            db.Open();
-            using var command = db.CreateCommand();
-            command.CommandText = "PRAGMA journal_mode=WAL;" + (isNew && File.Exists(schema) ? File.ReadAllText(schema) : "");
-            command.ExecuteNonQuery();
-        }
+        if (File.Exists(file)) return;
+        using var db = new SqliteConnection(ConnectionString(file));
+        db.Open();
+        using var command = db.CreateCommand();
+        command.CommandText = "PRAGMA journal_mode=WAL;" + schema;
+        command.ExecuteNonQuery();
+    }
+
+    static string ConnectionString(string file) => new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString();
+
+    void OpenDatabase(string database)
+    {
+        db = new SqliteConnection(ConnectionString(Path.Combine(dataDir, database + ".db")));
+        db.Open();
     }
 
     static byte[] Text(string value) => Encoding.Unicode.GetBytes(value);
