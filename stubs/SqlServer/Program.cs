@@ -3,8 +3,7 @@
  * 127.0.0.1 as far as System.Data.SqlClient uses it (prelogin without encryption, SQL login, SQL
  * batches, sp_executesql calls, begin/commit/rollback) and hands the SQL to SQLite, one database
  * file per catalog in the data folder; at start, each <catalog>.sql beside it makes the catalog's
- * file when that is absent. What SQLite lacks of
- * the T-SQL the project sends is rewritten here.
+ * file when that is absent. What SQLite lacks of the T-SQL the project sends is rewritten here.
  * Settings: SQL_STANDIN_PORT (default 14330) and SQL_STANDIN_DATA (default ./data).
  */
 using System.Net;
@@ -71,7 +70,7 @@ class TdsSession
                 Send(((MemoryStream)reply.BaseStream).ToArray());
             }
         }
-        catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is SocketException)
+        catch (Exception ex)
         {
             Console.Error.WriteLine(ex.Message);
         }
