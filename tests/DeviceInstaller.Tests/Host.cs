@@ -99,8 +99,8 @@ namespace DeviceInstaller.Tests
         }
 
         /// <summary>
-        /// Starts the installer as its user does, through InstallerUser in a process of its own,
-        /// with AppStrings.ini (when given) beside it; returns what it printed.
+        /// Starts the installer as its user does, through InstallerUser in a process of its own
+        /// (which inherits the settings), with AppStrings.ini (when given) beside it; returns what it printed.
         /// </summary>
         public List<string> RunInstaller(string appStrings, params string[] user)
         {
@@ -114,8 +114,6 @@ namespace DeviceInstaller.Tests
                 RedirectStandardOutput = true,
                 WorkingDirectory = InstallerFolder,
             };
-            foreach (var setting in Settings)
-                start.EnvironmentVariables[setting.Key] = setting.Value;
             using (Process installer = Process.Start(start))
             using (new System.Threading.Timer(_ => installer.Kill(), null, 60000, -1))
             {
