@@ -61,7 +61,7 @@ class TdsSession
                 {
                     case PreLogin: WritePreLogin(reply); break;
                     case Login7: DoLogin(message, reply); break;
-                    case Batch: Execute(Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), new List<KeyValuePair<string, object>>(), reply, DoneToken); break;
+                    case Batch: Execute(Encoding.Unicode.GetString(message[SkipHeaders(message)..]), new List<KeyValuePair<string, object>>(), reply, DoneToken); break;
                     case Rpc: DoRpc(message, reply); break;
                     case TransactionManager: DoTransaction(message, reply); break;
                     case Attention: WriteDone(reply, DoneToken, DoneAttention, 0); break;
