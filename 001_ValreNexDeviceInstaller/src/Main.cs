@@ -208,10 +208,11 @@ namespace ValreNex.DeviceInstaller
             }
             catch (Exception ex)
             {
-                // Any failure lands here, including an unparseable version string. strFilepath is
-                // still empty if the failure came before the log path was built, and the exception
-                // text goes to the log only when the log is open.
-                MessageBox.Show("An error occured.  Setup will now abort. Please check the setup log for more information.\n\r ( " + strFilepath + " )");
+                // Any failure lands here, including an unparseable version string. Before the log
+                // is open the message gives the exception text itself; after, it points at the log,
+                // which gets the text.
+                MessageBox.Show("An error occured.  Setup will now abort. " + (ms_fileHandle == null ? ex.Message
+                    : "Please check the setup log for more information.\n\r ( " + strFilepath + " )"));
                 if (ms_fileHandle != null)
                 {
                     ms_fileHandle.WriteLine(ex.Message);

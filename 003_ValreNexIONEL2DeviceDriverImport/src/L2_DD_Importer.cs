@@ -98,6 +98,10 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
                 typeStrings = typeStrings + device.GetAttribute("type");
                 typeStrings = typeStrings + ",";
             }
+            if (typeStrings.Length == 0)
+            {
+                return returnList;
+            }
             typeStrings = typeStrings.Substring(0, typeStrings.Length - 1);
 
             Open_SQL_Connection();
@@ -288,16 +292,18 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 						RegistryKey backupKey = rk.OpenSubKey(deviceTypeString + "_bak");
 						if (backupKey == null)
 						{
-							// Copy the original registry to the backup, and delete the original
+							// Copy the original registry to the backup
 							m_writer.WriteLine("Backing up existing registry key for " + deviceTypeString + ".");
 							RegistryKey backupKeyLocation = rk.CreateSubKey(deviceTypeString + "_bak", RegistryKeyPermissionCheck.ReadWriteSubTree);
 							BackupRegistryKey(deviceRegistryKey, backupKeyLocation);
-							rk.DeleteSubKeyTree(deviceTypeString);
+							backupKeyLocation.Close();
 						}
 						else
 						{
 							m_writer.WriteLine("Back up registry key alreay exists for " + deviceTypeString + ".");
+							backupKey.Close();
 						}
+						rk.DeleteSubKeyTree(deviceTypeString);
 						deviceRegistryKey.Close();
 					}
 
@@ -408,7 +414,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 			for (int i = 0; i < valueKeys.Length; ++i)
 			{
 				string valueName = valueKeys[i];
-				string value = source.GetValue(valueName).ToString();
+				object value = source.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 				RegistryValueKind kind = source.GetValueKind(valueName);
 				destination.SetValue(valueName, value, kind);
 			}
@@ -424,6 +430,8 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 				RegistryKey CopiedSubkey = destination.CreateSubKey(subKeyName);
 
 				BackupRegistryKey(originalSubkey, CopiedSubkey);
+				originalSubkey.Close();
+				CopiedSubkey.Close();
 			}
 		}
 		/// <summary>
@@ -437,7 +445,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 			{
 				// Read the XmlNode values to be used for the Registry
 				XmlNodeList registryValues = currentDevice.GetElementsByTagName("RegistryData");
-				XmlNodeList registryValuesArray = registryValues[0].ChildNodes;
+				XmlNodeList registryValuesArray = registryValues[0].SelectNodes("*");
 
 				foreach (XmlElement registryValue in registryValuesArray)
 				{
@@ -447,6 +455,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 						if (defaultFirmwareKey != null)
 						{
 							defaultFirmwareKey.SetValue(registryValue.GetAttribute("voltsMode"), registryValue.GetAttribute("filename"));
+							defaultFirmwareKey.Close();
 						}
 					}
 
@@ -458,11 +467,13 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 							RegistryKey categoryKey = templateStringsKey.CreateSubKey(registryValue.GetAttribute("category"));
 							if (categoryKey != null)
 							{
-								foreach (XmlElement stringValue in registryValue.ChildNodes)
+								foreach (XmlElement stringValue in registryValue.SelectNodes("*"))
 								{
 									categoryKey.SetValue(stringValue.GetAttribute("string"), stringValue.GetAttribute("filename"));
 								}
+								categoryKey.Close();
 							}
+							templateStringsKey.Close();
 						}
 					}
 				}

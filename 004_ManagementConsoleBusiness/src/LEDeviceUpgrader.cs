@@ -83,6 +83,7 @@ namespace ManagementConsole.Business
                 if (!File.Exists(upgradeMapFile))
                 {
                     LEDeviceUpgradeMap.Clear();
+                    mapFileName = string.Empty;
                     return LEDeviceUpgradeMap;
                 }
 
@@ -113,6 +114,7 @@ namespace ManagementConsole.Business
             catch (Exception)
             {
                 LEDeviceUpgradeMap.Clear();
+                mapFileName = string.Empty;
             }
 
             return LEDeviceUpgradeMap;
@@ -522,16 +524,25 @@ namespace ManagementConsole.Business
                 controller.MachineName = ".";
                 for (int i = 0; i < ionServices.Length; ++i)
                 {
-                    controller.ServiceName = ionServices[i];
-                    if (controller.Status == ServiceControllerStatus.Running)
+                    // A service that is not installed or does not stop in time is reported and
+                    // passed over, so the upgrade runs and the stopped ones are restarted.
+                    try
                     {
-                        controller.Stop();
-                        controller.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                        if (controller.Status == ServiceControllerStatus.Stopped)
+                        controller.ServiceName = ionServices[i];
+                        if (controller.Status == ServiceControllerStatus.Running)
                         {
-                            stoppedServices.Add(ionServices[i]);
-                            logFile.WriteLine("Stopped service {0}", ionServices[i]);
+                            controller.Stop();
+                            controller.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                            if (controller.Status == ServiceControllerStatus.Stopped)
+                            {
+                                stoppedServices.Add(ionServices[i]);
+                                logFile.WriteLine("Stopped service {0}", ionServices[i]);
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        showProgressMessage(ex.Message);
                     }
                 }
 

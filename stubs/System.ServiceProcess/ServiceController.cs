@@ -2,7 +2,8 @@
  * Stand-in for System.ServiceProcess.ServiceController, which throws NotImplementedException under
  * Mono. Compiled into ManagementConsole.Business off Windows. It stands in for the host's Windows
  * services: it keeps each service's state in this process (a service it has not seen is Running),
- * Stop makes it Stopped and Start makes it Running again.
+ * Stop makes it Stopped and Start makes it Running again. SERVICE_STANDIN_INSTALLED, when set, lists
+ * the installed services (comma-separated); asking the status of another one throws, as Windows does.
  */
 using System.Collections.Generic;
 
@@ -28,6 +29,9 @@ namespace System.ServiceProcess
         {
             get
             {
+                string installed = Environment.GetEnvironmentVariable("SERVICE_STANDIN_INSTALLED");
+                if (installed != null && Array.IndexOf(installed.Split(','), ServiceName) < 0)
+                    throw new InvalidOperationException("Service " + ServiceName + " was not found on computer '" + MachineName + "'.");
                 lock (states)
                 {
                     ServiceControllerStatus status;

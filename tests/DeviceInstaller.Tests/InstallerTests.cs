@@ -81,7 +81,12 @@ namespace DeviceInstaller.Tests
                 Directory.CreateDirectory(config);
                 File.WriteAllText(Path.Combine(config, "a.txt"), "old");
                 using (RegistryKey earlier = Registry.LocalMachine.CreateSubKey(host.RegKey + @"\DeviceInfo\l2_meter"))
+                {
                     earlier.SetValue("Earlier", "1");
+                    earlier.SetValue("Bytes", new byte[] { 1, 2 }, RegistryValueKind.Binary);
+                    earlier.SetValue("Lines", new[] { "a", "b" }, RegistryValueKind.MultiString);
+                    earlier.SetValue("Path", @"%HOME%\x", RegistryValueKind.ExpandString);
+                }
 
                 var output = host.RunInstaller(null, "Install");
 
@@ -114,7 +119,12 @@ namespace DeviceInstaller.Tests
                 Assert.Contains("Back up registry key alreay exists for l2_meter.", log);
                 Assert.Equal("L2 Meter", host.Sql("ION_Network", row, "L2_Meter").Single()[0]);
                 using (RegistryKey backup = Registry.LocalMachine.OpenSubKey(host.RegKey + @"\DeviceInfo\l2_meter_bak"))
-                    Assert.Equal(new[] { "Earlier" }, backup.GetValueNames());
+                {
+                    Assert.Equal(new[] { "Bytes", "Earlier", "Lines", "Path" }, backup.GetValueNames().OrderBy(name => name));
+                    Assert.Equal(new byte[] { 1, 2 }, backup.GetValue("Bytes"));
+                    Assert.Equal(new[] { "a", "b" }, backup.GetValue("Lines"));
+                    Assert.Equal(@"%HOME%\x", backup.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+                }
             }
         }
 
