@@ -8,7 +8,7 @@ namespace DeviceInstaller.Tests
     /// <summary>The installer window, started and clicked through as its user does.</summary>
     public class InstallerTests
     {
-        static readonly string[] Services = { "PMLLogServer", "PMLDDE", "PMLQueryServer", "PMLION", "PMLVIP", "PMLSS", "PMLNetman" };
+        internal static readonly string[] Services = { "PMLLogServer", "PMLDDE", "PMLQueryServer", "PMLION", "PMLVIP", "PMLSS", "PMLNetman" };
 
         [Fact]
         public void Start_ShowsTheTextsOfAppStringsOrTheirDefaults()

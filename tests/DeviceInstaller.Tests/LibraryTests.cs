@@ -108,14 +108,15 @@ namespace DeviceInstaller.Tests
                 upgrader.UpgradeProgress += (sender, message) => messages.Add(message);
                 upgrader.UpgradeFinished += sender => finished++;
                 // PMLDDE is not installed: it is passed over, the upgrade runs and the others restart.
-                const string installed = "PMLLogServer,PMLQueryServer,PMLION,PMLVIP,PMLSS,PMLNetman";
-                Environment.SetEnvironmentVariable("SERVICE_STANDIN_INSTALLED", installed);
+                string[] installed = InstallerTests.Services.Where(service => service != "PMLDDE").ToArray();
+                Environment.SetEnvironmentVariable("SERVICE_STANDIN_INSTALLED", string.Join(",", installed));
                 upgrader.Start("tester", new[] { 99, 2, 1 }, UpgradeFile);
                 Environment.SetEnvironmentVariable("SERVICE_STANDIN_INSTALLED", null);
 
                 Assert.Contains("Service PMLDDE was not found on computer '.'.", messages);
-                foreach (string service in installed.Split(','))
-                    Assert.Contains("Started service " + service, host.Log("LEUpgrade.log"));
+                string upgradeLog = host.Log("LEUpgrade.log");
+                foreach (string service in installed)
+                    Assert.Contains("Started service " + service, upgradeLog);
                 Assert.Contains("Device [99] not found, skipped in upgrade.", messages);
                 Assert.Contains("Incomplete upgrade definition, upgrade skipped for device: Other2", messages);
                 Assert.Equal(Seed.OtherType, host.Sql("ION_Network", "SELECT DeviceTypeID FROM Device WHERE ID = 2").Single()[0]);
