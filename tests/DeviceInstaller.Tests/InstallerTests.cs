@@ -109,6 +109,8 @@ namespace DeviceInstaller.Tests
                 Assert.Equal(new[] { new object[] { "L2 Meter", "L2_Meter.dtr", "L2_Meter.map", 1, 1, 32000 } }, host.Sql("ION_Network", row, "L2_Meter"));
 
                 // Again: the row is updated (its original logged) and the backup key is kept as it was.
+                // A second later, since the .BAK name counts whole seconds and a.txt's would be taken.
+                System.Threading.Thread.Sleep(1000);
                 host.Sql("ION_Network", "UPDATE DeviceType SET DisplayName = @p0", "Renamed");
                 output = host.RunInstaller(null, "Install");
 
