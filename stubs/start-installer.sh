@@ -11,7 +11,7 @@ set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 home=${STANDIN_HOME:-$HOME/.device-installer-standin}
 port=${SQL_STANDIN_PORT:-14330}
-bin=$root/001_ValreNexDeviceInstaller/bin/Debug/net48
+bin=$root/ValreNex.DeviceInstaller/bin/Debug/net48
 server=$root/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll
 [ -f "$bin/ValreNex.DeviceInstaller.exe" ] && [ -f "$server" ] || dotnet build "$root/DeviceInstaller.slnx"
 
