@@ -236,7 +236,7 @@ namespace ValreNex.DeviceInstaller
             // The buffer holds 255 characters, so longer INI values come back truncated; it
             // contains either the stored value or the default.
             StringBuilder RetVal = new StringBuilder(255);
-            int iRet = GetPrivateProfileString(Section, Key, Default, RetVal, 255, path);
+            GetPrivateProfileString(Section, Key, Default, RetVal, 255, path);
             return RetVal.ToString();
         }
 
@@ -293,7 +293,7 @@ namespace ValreNex.DeviceInstaller
                         catch (Exception ex)
                         {
                             ms_fileHandle.WriteLine("Unable to copy File " + Dst + CurrFile);
-                            ms_fileHandle.WriteLine(ex.StackTrace.ToString());
+                            ms_fileHandle.WriteLine(ex.StackTrace);
                             throw ex;
                         }
                     }
@@ -309,9 +309,8 @@ namespace ValreNex.DeviceInstaller
 
         private string getInstallDirIonE()
         {
-            Interop.PMLProductInfo.ProductDirectories objOfClass = new Interop.PMLProductInfo.ProductDirectories();
-            string strInstalllocation = objOfClass.Location;
-            return strInstalllocation;
+            Interop.PMLProductInfo.ProductDirectories productDirectories = new Interop.PMLProductInfo.ProductDirectories();
+            return productDirectories.Location;
         }
 
         private bool isValidSetupType()
@@ -413,8 +412,7 @@ namespace ValreNex.DeviceInstaller
         private bool isUpgradeRequest()
         {
             // Any value other than "0" requests an upgrade, and the default is no upgrade.
-            bool isUpgrade = IniReadValue("AppStrings", "DoUpgrade", "0") != "0"; 
-            return isUpgrade;
+            return IniReadValue("AppStrings", "DoUpgrade", "0") != "0";
         }
 
         /// <summary>
