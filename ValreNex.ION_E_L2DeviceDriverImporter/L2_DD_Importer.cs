@@ -74,7 +74,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
         }
 
         /// <summary>
-        /// Use to help decide whether the device firmware uprgade needs to be run
+        /// Use to help decide whether the device firmware upgrade needs to be run
         /// </summary>
         public bool AreDeviceInstances()
         {
@@ -82,8 +82,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
             {
                 deviceIds = FindDeviceIds();
             }
-            bool areInstances = deviceIds.Count > 0;
-            return areInstances;
+            return deviceIds.Count > 0;
         }
 
         string getDeviceIdsFromType = "SELECT d.ID FROM Device AS d INNER JOIN DeviceType AS t ON t.ID = d.DeviceTypeID WHERE t.Type in (@type)";
@@ -111,11 +110,11 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
             deviceIdsCommand.Connection = ionDb;
             for (int i = 0; i < typeList.Length; i++)
             {
-                SqlParameter IDstring = new SqlParameter();
-                IDstring.ParameterName = "@type" + i;
-                IDstring.Value = typeList[i];
-                deviceIdsCommand.Parameters.Add(IDstring);
-                parameterNames[i] = IDstring.ParameterName;
+                SqlParameter typeParameter = new SqlParameter();
+                typeParameter.ParameterName = "@type" + i;
+                typeParameter.Value = typeList[i];
+                deviceIdsCommand.Parameters.Add(typeParameter);
+                parameterNames[i] = typeParameter.ParameterName;
             }
             deviceIdsCommand.CommandText = getDeviceIdsFromType.Replace("@type", string.Join(",", parameterNames));
 
@@ -159,33 +158,33 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 
                 foreach (XmlElement device in deviceNodeList)
                 {
-					string IDstring = device.GetAttribute("type");
+					string deviceTypeString = device.GetAttribute("type");
 						// Read the values in the table for the specific device type
-						deviceTypeEntry = GetSystemDeviceTypeTable(IDstring);
+						deviceTypeEntry = GetSystemDeviceTypeTable(deviceTypeString);
 						deviceTypeEntry.Read();
 
 						// If the device already exists in the deviceType table, print what was there, update with current values.
 						if (deviceTypeEntry.HasRows)
 						{
-							m_writer.WriteLine("Device " + IDstring + " already exists in the deviceType table and will be overwritten.  The original entry was:");
-							string tempString = "Update DeviceType Set ";
+							m_writer.WriteLine("Device " + deviceTypeString + " already exists in the deviceType table and will be overwritten.  The original entry was:");
+							string originalEntry = "Update DeviceType Set ";
 							for (int i = 0; i < deviceTypeEntry.FieldCount; i++)
 							{
-								tempString = tempString + deviceTypeEntry.GetName(i);
-								tempString = tempString + "=";
-								string tempValue = deviceTypeEntry.GetValue(i).ToString();
-								if (tempValue != null && tempValue != string.Empty)
+								originalEntry = originalEntry + deviceTypeEntry.GetName(i);
+								originalEntry = originalEntry + "=";
+								string fieldValue = deviceTypeEntry.GetValue(i).ToString();
+								if (fieldValue != null && fieldValue != string.Empty)
 								{
-									tempString = tempString + "'" + deviceTypeEntry.GetValue(i).ToString() + "',";
+									originalEntry = originalEntry + "'" + fieldValue + "',";
 								}
 								else
 								{
-									tempString = tempString + "NULL,";
+									originalEntry = originalEntry + "NULL,";
 								}
 							}
-							tempString = tempString.Substring(0, tempString.Length - 1);
-							tempString = tempString + " WHERE Type = '" + IDstring + "'";
-							m_writer.WriteLine(tempString);
+							originalEntry = originalEntry.Substring(0, originalEntry.Length - 1);
+							originalEntry = originalEntry + " WHERE Type = '" + deviceTypeString + "'";
+							m_writer.WriteLine(originalEntry);
 
 							// Close the reader so that it does not interfere with the following command
 							deviceTypeEntry.Close();
@@ -197,7 +196,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 							// Close the reader so that it does not interfere with the following command
 							deviceTypeEntry.Close();
 
-							m_writer.WriteLine("Adding device type " + IDstring + " to the database.");
+							m_writer.WriteLine("Adding device type " + deviceTypeString + " to the database.");
 							AddDeviceTypeEntry(device, false);
 						}
 				}
@@ -334,7 +333,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 
         private void Open_SQL_Connection()
         {
-            // Find the location of the ION Entrirprise database
+            // Find the location of the ION Enterprise database
             ProductInfoClass nomInfo = new ProductInfoClass();
             connectionstr = nomInfo.NOMConnectionString;
             connectionstr = connectionstr.Remove(0, connectionstr.IndexOf(';'));
@@ -352,22 +351,20 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
         /// <summary>
         /// Find all the current device driver entries for the given type and return a reader over the result.
         /// </summary>
-        private SqlDataReader GetSystemDeviceTypeTable(string IDstring)
+        private SqlDataReader GetSystemDeviceTypeTable(string deviceTypeString)
         {
             SqlCommand deviceTypeEntryCommand = new SqlCommand(sqlSystemQuery, ionDb);
             SqlParameter parameterType = new SqlParameter();
             parameterType.ParameterName = "@type";
-            parameterType.Value = IDstring;
+            parameterType.Value = deviceTypeString;
             deviceTypeEntryCommand.Parameters.Add(parameterType);
             return deviceTypeEntryCommand.ExecuteReader();
         }
 
         private string Read_ION_E_Version()
         {
-            string version = "";
             Interop.PMLProductInfo.VersionInfoClass ionVersion = new Interop.PMLProductInfo.VersionInfoClass();
-            version = ionVersion.ProductVersion;
-            return version;
+            return ionVersion.ProductVersion;
         }
 
 		/// <summary>
@@ -449,7 +446,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 
 				foreach (XmlElement registryValue in registryValuesArray)
 				{
-					if (registryValue.LocalName.ToString() == "Key")
+					if (registryValue.LocalName == "Key")
 					{
 						RegistryKey defaultFirmwareKey = deviceRegistryKey.CreateSubKey("DefaultFirmware", RegistryKeyPermissionCheck.ReadWriteSubTree);
 						if (defaultFirmwareKey != null)
@@ -459,7 +456,7 @@ namespace ValreNex.ION_E_L2DeviceDriverImporter
 						}
 					}
 
-					if (registryValue.LocalName.ToString() == "VoltsModeCategory")
+					if (registryValue.LocalName == "VoltsModeCategory")
 					{
 						RegistryKey templateStringsKey = deviceRegistryKey.CreateSubKey("TemplateStrings", RegistryKeyPermissionCheck.ReadWriteSubTree);
 						if (templateStringsKey != null)
