@@ -249,8 +249,7 @@ namespace ManagementConsole.Business
             {
                 try
                 {
-                    int i = Int32.Parse(scalar.ToString());
-                    return i;
+                    return Int32.Parse(scalar.ToString());
                 }
                 catch (Exception)
                 {
@@ -332,11 +331,7 @@ namespace ManagementConsole.Business
 
                     cmdIONNetwork.CommandText = "select Name from Device where ID=" + upgradeDeviceIDs[i];
                     resultObj = cmdIONNetwork.ExecuteScalar();
-                    string DeviceName;
-                    if (null == resultObj)
-                        DeviceName = null;
-                    else
-                        DeviceName = resultObj as string;
+                    string DeviceName = resultObj as string;
                     if (null == DeviceName)
                     {
                         showProgressMessage("Device [" + upgradeDeviceIDs[i] + "] not found, skipped in upgrade.");
@@ -405,7 +400,7 @@ namespace ManagementConsole.Business
 
                         cmdIONData.CommandText = "select case (select count(*) from defaultlabelquantity where label = ?) when 1 then (select quantityID from defaultlabelquantity where label = ?) else (select ID from quantity where name = ?) end";
                         LEQuantityID = dbScalar2Int(dbExecuteScalar(cmdIONData, label.LELabel, label.LELabel, label.LELabel), -1);
-                        logFile.WriteLine("LE quantity = {0}.", LEQuantityID.ToString());
+                        logFile.WriteLine("LE quantity = {0}.", LEQuantityID);
                         if (-1 == LEQuantityID)
                             continue;
 
